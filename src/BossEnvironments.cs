@@ -21,7 +21,7 @@ internal static class BossEnvironments
     {
         PrefabManager.OnVanillaPrefabsAvailable += Register;
         harmony.Patch(AccessTools.Method(typeof(EnvMan), "GetEnvironmentOverride"),
-            prefix: new HarmonyMethod(typeof(BossEnvironments), nameof(Environment)){priority=HarmonyLib.Priority.Last});
+            postfix: new HarmonyMethod(typeof(BossEnvironments), nameof(Environment)){priority=HarmonyLib.Priority.Last});
         harmony.Patch(AccessTools.Method(AccessTools.TypeByName("Localization"), "Localize",
                 new[] { typeof(string), typeof(string[]) }),
             prefix: new HarmonyMethod(typeof(BossEnvironments), nameof(NewDay)){priority=HarmonyLib.Priority.First});

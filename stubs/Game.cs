@@ -300,7 +300,6 @@ public class ZNet : MonoBehaviour
     /// <summary>The game registers its own calls on the peer here; the stand-in has none.</summary>
     public void OnNewConnection(ZNetPeer peer) { }
     public void Disconnect(ZNetPeer peer) { peers.Remove(peer); peer.m_rpc.Dispose(); }
-    public List<ZNetPeer> GetPeers() => peers;
     public bool IsServer() => m_isServer;
     public double GetTimeSeconds() => m_netTime;
     public void SetReferencePosition(Vector3 position) => referencePosition = position;

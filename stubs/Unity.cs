@@ -120,7 +120,7 @@ namespace UnityEngine
     {
         public static void Step(float deltaTime)
         {
-            Time.deltaTime = deltaTime; Time.time += deltaTime;
+            Time.deltaTime = deltaTime;
             foreach (string message in new[] { "FixedUpdate", "Update", "LateUpdate" })
                 foreach (GameObject go in GameObject.All.ToList())
                     foreach (MonoBehaviour b in go.components.OfType<MonoBehaviour>().ToList())
@@ -143,7 +143,7 @@ namespace UnityEngine
         }
     }
 
-    public static class Time { public static float deltaTime, time; }
+    public static class Time { public static float deltaTime; }
 
     public class Transform : Component
     {
@@ -218,7 +218,6 @@ namespace UnityEngine
         public static Vector3 Scale(Vector3 a, Vector3 b) => new Vector3(a.x * b.x, a.y * b.y, a.z * b.z);
         public static Vector3 Min(Vector3 a, Vector3 b) => new Vector3(Math.Min(a.x, b.x), Math.Min(a.y, b.y), Math.Min(a.z, b.z));
         public static Vector3 Max(Vector3 a, Vector3 b) => new Vector3(Math.Max(a.x, b.x), Math.Max(a.y, b.y), Math.Max(a.z, b.z));
-        public override string ToString() => $"({x:0.##}, {y:0.##}, {z:0.##})";
     }
 
     public struct Bounds

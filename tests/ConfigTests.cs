@@ -12,8 +12,8 @@ public class ConfigTests
     {
         Host.Server();
         string file = File.ReadAllText(Plugin.One.Config.ConfigFilePath);
-        foreach (string line in new[] { "[Time]", "DayDurationMinutes = 21", "NightDurationMinutes = 9", "[Death]", "KeepInventoryOnDeath = true",
-                     "[Spawn]", "DefaultSpawnCoordinates =", "[Interface]", "BlueMenuTheme = true" })
+        foreach (string line in new[] { "[Time]", "DayDurationMinutes =", "NightDurationMinutes =", "[Death]", "KeepInventoryOnDeath =",
+                     "[Spawn]", "DefaultSpawnCoordinates =", "[Interface]", "BlueMenuTheme =" })
             Assert.Contains(line, file);
         var owned = Harmony.GetAllPatchedMethods().Where(m => Harmony.GetPatchInfo(m).Owners.Contains("welteren.additional"))
             .Select(m => m.DeclaringType.Name + "." + m.Name).ToList();

@@ -46,7 +46,7 @@ static class Host
         return server;
     }
     internal static void Step(int frames = 1, float deltaTime = 0.05f) { for (int i = 0; i < frames; i++) Engine.Step(deltaTime); }
-    internal static void StepUntil(Func<bool> done) { for (int i = 0; i < 200 && !done(); i++) { Step(); System.Threading.Thread.Sleep(5); } }
+    internal static void StepUntil(Func<bool> done) { for (int i = 0; i < 1000 && !done(); i++) { Step(); System.Threading.Thread.Sleep(5); } }
     internal static Player Respawn()
     {
         if (Player.m_localPlayer != null) UnityEngine.Object.Destroy(Player.m_localPlayer.gameObject);

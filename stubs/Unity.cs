@@ -43,7 +43,7 @@ namespace UnityEngine
             {
                 foreach (MonoBehaviour b in g.components.OfType<MonoBehaviour>().ToList())
                 {
-                    if (g.live && b.enabled) Engine.Call(b, "OnDisable");
+                    if (g.live) Engine.Sleep(b);
                     if (b.awoken) Engine.Call(b, "OnDestroy");
                 }
                 g.destroyed = true; g.live = false; GameObject.All.Remove(g);

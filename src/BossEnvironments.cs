@@ -21,12 +21,12 @@ internal static class BossEnvironments
     {
         PrefabManager.OnVanillaPrefabsAvailable += Register;
         harmony.Patch(AccessTools.Method(typeof(EnvMan), "GetEnvironmentOverride"),
-            postfix: new HarmonyMethod(typeof(BossEnvironments), nameof(Environment)){priority=HarmonyLib.Priority.Last});
+            postfix: new HarmonyMethod(typeof(BossEnvironments), nameof(Environment)){priority=Priority.Last});
         harmony.Patch(AccessTools.Method(AccessTools.TypeByName("Localization"), "Localize",
                 new[] { typeof(string), typeof(string[]) }),
-            prefix: new HarmonyMethod(typeof(BossEnvironments), nameof(NewDay)){priority=HarmonyLib.Priority.First});
+            prefix: new HarmonyMethod(typeof(BossEnvironments), nameof(NewDay)){priority=Priority.First});
         harmony.Patch(AccessTools.Method(typeof(ItemDrop), nameof(ItemDrop.Interact)),
-            prefix: new HarmonyMethod(typeof(BossEnvironments), nameof(NoPickup)){priority=HarmonyLib.Priority.First});
+            prefix: new HarmonyMethod(typeof(BossEnvironments), nameof(NoPickup)){priority=Priority.First});
     }
 
     static void Register()

@@ -13,7 +13,7 @@ internal static class DeathRules
     internal static void Install(Harmony h)
     {
         h.Patch(AccessTools.Method(typeof(Player), "OnDeath"), prefix: new HarmonyMethod(typeof(DeathRules), nameof(Begin)){
-            priority = Priority.First}, finalizer: new HarmonyMethod(typeof(DeathRules), nameof(End)){priority = 0});
+            priority = Priority.First}, finalizer: new HarmonyMethod(typeof(DeathRules), nameof(End)){priority = Priority.Last});
         Patch(h, AccessTools.Method(typeof(Player), "CreateTombStone"), nameof(NoGrave));
         Patch(h, AccessTools.Method(typeof(PlayerProfile), "SetDeathPoint"), nameof(NoDeathPoint));
         Patch(h, AccessTools.Method(typeof(PlayerProfile), "HaveDeathPoint"), nameof(NoSkull));

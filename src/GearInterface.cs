@@ -25,11 +25,11 @@ namespace DalriFen
             settings = Field(sheetType, "settings");
             // Compact always returns true, so the sheet always uses its compact form.
             harmony.Patch(Method(moduleType, "get_Compact"), prefix: new HarmonyMethod(typeof(GearInterface), nameof(Compact)) { priority = Priority.First });
-            var crafting = AccessTools.PropertyGetter(moduleType, "CharacterLayer");
+            var characterLayer = AccessTools.PropertyGetter(moduleType, "CharacterLayer");
             // CharacterLayer is forced false only when the sheet has a character-layer button to
             // hide.
-            if (characterLayerButton != null && crafting != null)
-                harmony.Patch(crafting, prefix: new HarmonyMethod(typeof(GearInterface), nameof(CraftingLayer)) { priority = Priority.First });
+            if (characterLayerButton != null && characterLayer != null)
+                harmony.Patch(characterLayer, prefix: new HarmonyMethod(typeof(GearInterface), nameof(CraftingLayer)) { priority = Priority.First });
             // Runs after SyncFold and Tick, so any control those methods re-enable is hidden again
             // right away.
             foreach (string name in new[] { "SyncFold", "Tick" })

@@ -29,12 +29,12 @@ internal static class DefaultSpawn
     {
         // Brackets are trimmed, and commas, spaces and tabs all separate values. Example: "(100 30
         // -50)".
-        string[] p = value.Trim().Trim('(', ')', '[', ']').Split(new[] { ',', ' ', '\t' },
+        string[] parts = value.Trim().Trim('(', ')', '[', ']').Split(new[] { ',', ' ', '\t' },
             StringSplitOptions.RemoveEmptyEntries);
-        parsed = Vector3.zero; terrainHeight = p.Length == 2;
+        parsed = Vector3.zero; terrainHeight = parts.Length == 2;
         // Z is always the last value. With two values there is no Y, and terrain height is used.
-        return (terrainHeight || p.Length == 3) && TryNumber(p[0], out parsed.x) && TryNumber(p[p.Length - 1], out parsed.z) &&
-               (terrainHeight || TryNumber(p[1], out parsed.y));
+        return (terrainHeight || parts.Length == 3) && TryNumber(parts[0], out parsed.x) && TryNumber(parts[parts.Length - 1], out parsed.z) &&
+               (terrainHeight || TryNumber(parts[1], out parsed.y));
     }
 
     private static bool TryNumber(string text, out float coordinate)
